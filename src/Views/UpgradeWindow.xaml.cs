@@ -193,11 +193,9 @@ namespace PelraNex.Views
                     this.btn_Update.IsEnabled = true;
                     this.btn_Back.Visibility = this.btn_Back.IsEnabled ? Visibility.Visible : Visibility.Collapsed;
                     this.btn_Update.Visibility = Visibility.Visible;
-                    // The current version shows NXP when NXP is behind, otherwise flash. The
-                    // latest version shows NXP whenever the bundled package carries an NXP update,
-                    // so the two can describe different parts.
+                    // Current and latest versions both show NXP when NXP is behind, otherwise flash.
                     this.uc_Upgrade.CurrentVersion = this._needNxp ? this._updateInfo.ActDevFWVer : this._updateInfo.ActFlashFWVer;
-                    this.uc_Upgrade.LatestVersion = this._updateInfo.IsUpdateNxpFW(1) ? this._updateInfo.GetDevFWVer(1) : this._updateInfo.GetFlashFWVer(1);
+                    this.uc_Upgrade.LatestVersion = this._needNxp ? this._updateInfo.GetDevFWVer(1) : this._updateInfo.GetFlashFWVer(1);
                     this.btn_UpdateAnother.Visibility = Visibility.Collapsed;
                     this.btn_Next.Visibility = Visibility.Collapsed;
                     this.tb_prompt.Visibility = Visibility.Collapsed;
