@@ -74,11 +74,7 @@ namespace PelraNex.Utility
         public byte[] GetPairedPID(IntPtr handle)
         {
             byte[] pid = new byte[2];
-            if (NativeGetPairedPID(handle, pid) == 0)
-            {
-                Array.Clear(pid, 0, pid.Length);
-            }
-            return pid;
+            return NativeGetPairedPID(handle, pid) != 0 ? pid : new byte[2];
         }
 
         public void CloseDev(IntPtr handle)
