@@ -166,47 +166,45 @@ static int hex_byte(const char *s)
     return sscanf(s, "%2x", &value) == 1 ? (int)value : -1;
 }
 
+/* The type of a well-formed Intel HEX record whose checksum is right, else -1. */
+static int record_type(const char *line)
+{
+    size_t length = strlen(line);
+    int count = line[0] == ':' && length >= 11 ? hex_byte(line + 1) : -1, sum = 0;
+    if (count < 0 || length != (size_t)(11 + 2 * count))
+        return -1;
+    for (int i = 0; i < count + 5; i++) {
+        int b = hex_byte(line + 1 + 2 * i);
+        if (b < 0)
+            return -1;
+        sum += b;
+    }
+    return (sum & 0xFF) == 0 ? hex_byte(line + 7) : -1;
+}
+
 /* Reads an Intel HEX image; the data bytes of its records, taken as text, are the version that
  * the written part reports afterwards. Returns BAD_IMAGE for a malformed record or checksum. */
 static int read_image(const char *path, char *version, int *records)
 {
     char line[600];
-    int length = 0, done = 0;
+    int length = 0, type = 0;
     FILE *f = fopen(path, "r");
     if (!f)
         return BAD_IMAGE;
     *records = 0;
-    while (!done && fgets(line, sizeof line, f)) {
-        int count, type, sum = 0;
+    while (type != 1 && fgets(line, sizeof line, f)) {
         line[strcspn(line, "\r\n")] = '\0';
         if (line[0] == '\0')
             continue;
-        if (line[0] != ':' || strlen(line) < 11 || (count = hex_byte(line + 1)) < 0
-            || strlen(line) != (size_t)(11 + 2 * count)) {
-            fclose(f);
-            return BAD_IMAGE;
-        }
-        for (int i = 0; i < count + 5; i++) {
-            int b = hex_byte(line + 1 + 2 * i);
-            if (b < 0) {
-                fclose(f);
-                return BAD_IMAGE;
-            }
-            sum += b;
-        }
-        type = hex_byte(line + 7);
-        if ((sum & 0xFF) != 0) {
-            fclose(f);
-            return BAD_IMAGE;
-        }
-        for (int i = 0; type == 0 && i < count && length < MAX_VERSION - 1; i++)
+        if ((type = record_type(line)) < 0)
+            break;
+        for (int i = 0; type == 0 && i < hex_byte(line + 1) && length < MAX_VERSION - 1; i++)
             version[length++] = (char)hex_byte(line + 9 + 2 * i);
-        done = type == 1;
         (*records)++;
     }
     fclose(f);
     version[length] = '\0';
-    return done && length > 0 ? SUCCESS : BAD_IMAGE;
+    return type == 1 && length > 0 ? SUCCESS : BAD_IMAGE;
 }
 
 int upgrade_firmware_process(unsigned short vid, unsigned short pid, const char *hexPath, int devNum, int type)
