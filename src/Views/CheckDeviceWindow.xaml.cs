@@ -31,6 +31,11 @@ namespace PelraNex.Views
         /// attached, the earlier entry wins.
         /// </summary>
         private List<VidPid> _needCheckList;
+        /// <summary>
+        /// Set once the window has closed, so that a worker or listener result arriving later
+        /// opens no further window.
+        /// </summary>
+        private bool _isClosed;
      
 
         public CheckDeviceWindow()
@@ -163,12 +168,14 @@ namespace PelraNex.Views
 
         /// <summary>
         /// While CurrentDevice is null, does nothing and leaves the window waiting for listener
-        /// events. Otherwise it opens the window for the current check type and closes this one.
+        /// events. Once the window has closed, by this method or by the user, it does nothing
+        /// either, so a probe and a listener event that both find the device open one window.
+        /// Otherwise it opens the window for the current check type and closes this one.
         /// For receivers, UpgradeAnotherDongle skips MainWindow and goes straight to UpgradeWindow.
         /// </summary>
         private void UpdateUI()
         {
-            if (Utility.Common.CurrentDevice != null)
+            if (Utility.Common.CurrentDevice != null && !_isClosed)
             {
                 switch (Utility.Common.CurrentType)
                 {
@@ -243,6 +250,7 @@ namespace PelraNex.Views
         protected override void OnClosed(EventArgs e)
         {
             base.OnClosed(e);
+            _isClosed = true;
             _devlistener.RemoveAll();
             // After this, device events no longer reach HandleDeviceListenerEvent for a closed
             // window.

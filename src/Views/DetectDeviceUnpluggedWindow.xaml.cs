@@ -17,6 +17,7 @@ namespace PelraNex.Views
         private BackgroundWorker _checkDongleWorker = new BackgroundWorker();
         private VidPid _needCheckedDongle;
         private DeviceListener _devlistener = new DeviceListener();
+        private bool _isClosed;
 
         /// <summary>
         /// 构造DetectDeviceUnpluggedWindow
@@ -170,7 +171,9 @@ namespace PelraNex.Views
         {
             base.OnClosed(e);
             // The listener is emptied and detached on close, so a later removal cannot call
-            // UpdateUI on a closed window.
+            // UpdateUI on a closed window; a worker or event result that is already on its way
+            // finds _isClosed set.
+            _isClosed = true;
             _devlistener.RemoveAll();
             _devlistener.RaiseDeviceEvent -= HandleDeviceListenerEvent;
         }
@@ -269,6 +272,12 @@ namespace PelraNex.Views
         /// </summary>
         private void UpdateUI()
         {
+            // Once this window has closed, by an earlier call or by the user, the flow has moved
+            // on or ended: the removal event and the worker may both report the dongle gone.
+            if (_isClosed)
+            {
+                return;
+            }
             // Set before UpgradeWindow is constructed, so the flag already holds when that window
             // starts.
             Common.ExtraStep = true;

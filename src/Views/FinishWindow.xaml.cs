@@ -151,7 +151,8 @@ namespace PelraNex.Views
             {
                 string installPath = GetSynapseInstallPath();
                 // An empty path means the key or value is missing or the read failed. The launch
-                // is skipped, but OpenAnne still runs.
+                // is skipped, as it is when the path names no file that starts, but OpenAnne
+                // still runs.
                 if (installPath != "")
                 {
                     Process process = new Process();
@@ -160,7 +161,13 @@ namespace PelraNex.Views
                     // With UseShellExecute false, the path must name an executable file directly;
                     // it is not opened through a file association.
                     process.StartInfo.UseShellExecute = false;
-                    process.Start();
+                    try
+                    {
+                        process.Start();
+                    }
+                    catch (System.ComponentModel.Win32Exception)
+                    {
+                    }
                 }
                 // Runs whenever the box is ticked, whether or not the companion software was
                 // found.

@@ -310,8 +310,10 @@ namespace PelraNex.Views
         private void CheckDeviceWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // When the device was not found, nothing starts here. The version check waits for an
-            // arrival event from the listener instead.
-            if (e.Result != null && !this._checkFWVersionWorker.IsBusy)
+            // arrival event from the listener instead. Nothing starts either once an arrival has
+            // already read the versions and moved on from CheckDevice, or once the window has
+            // closed (OnClosed cancels the workers).
+            if (e.Result != null && this._currentUpgradeSteps == UpgradeSteps.CheckDevice && !this._checkDeviceWorker.CancellationPending && !this._checkFWVersionWorker.IsBusy)
             {
                 this._checkFWVersionWorker.RunWorkerAsync();
             }
@@ -434,6 +436,13 @@ namespace PelraNex.Views
 
         private void CheckFWVersionWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A read that ends after the window closed (Back during the device check) opens no
+            // window.
+            if (this._checkFWVersionWorker.CancellationPending)
+            {
+                return;
+            }
+
             if (e.Result != null)
             {
                 this.ShowExceptionWindow(true);
