@@ -190,7 +190,7 @@ namespace PelraNex.Views
             /*
              * Workflow: 
              *   1. Add _needCheckedDongle into _devlistener
-             *   2. If _needCheckedDongle not exist, analyze is it in ByLibrary mode
+             *   2. If _needCheckedDongle not exist, analyze is it in bootloader (BL) mode
              *   3. If _needCheckedDongle not exist, return succeeded status
              */
             _devlistener.AddDevice(_needCheckedDongle);
@@ -205,7 +205,7 @@ namespace PelraNex.Views
         }
 
         /// <summary>
-        /// Check _needCheckedDongle whether is exist in NormalMode by Common._device.IsExist
+        /// Check _needCheckedDongle whether is exist in normal mode by Common._device.IsExist
         /// </summary>
         /// <param name="vidPid"></param>
         /// <returns></returns>
@@ -227,7 +227,7 @@ namespace PelraNex.Views
         }
 
         /// <summary>
-        /// Check _needCheckedDongle whether is exist in ByLibraryMode by Common._device.OpenDev
+        /// Check _needCheckedDongle whether is exist in bootloader (BL) mode by Common._device.OpenDev
         /// </summary>
         /// <param name="vidPid"></param>
         /// <returns></returns>
