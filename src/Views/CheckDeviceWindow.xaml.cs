@@ -24,7 +24,7 @@ namespace PelraNex.Views
     /// </summary>
     public partial class CheckDeviceWindow : Window
     {
-        private BackgroundWorker _checkDongleWorker = new BackgroundWorker();
+        private BackgroundWorker _checkDeviceWorker = new BackgroundWorker();
         private Utility.DeviceListener _devlistener = new Utility.DeviceListener();
         /// <summary>
         /// Rebuilt on each Loaded. Its order is the probe order, so when several devices are
@@ -89,12 +89,12 @@ namespace PelraNex.Views
             }
             // OnSourceInitialized runs before Loaded, so the listener is already started when
             // DoWork registers IDs with it.
-            _checkDongleWorker.DoWork += new DoWorkEventHandler(CheckDongleWorker_DoWork);
-            _checkDongleWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(CheckDongleWorker_RunWorkerCompleted);
+            _checkDeviceWorker.DoWork += new DoWorkEventHandler(CheckDeviceWorker_DoWork);
+            _checkDeviceWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(CheckDeviceWorker_RunWorkerCompleted);
 
-            if (!_checkDongleWorker.IsBusy)
+            if (!_checkDeviceWorker.IsBusy)
             {
-                _checkDongleWorker.RunWorkerAsync();
+                _checkDeviceWorker.RunWorkerAsync();
             }
 
         }
@@ -104,7 +104,7 @@ namespace PelraNex.Views
         /// hit, so later entries are never registered. With no hit, every entry is registered and
         /// CurrentDevice stays null.
         /// </summary>
-        private void CheckDongleWorker_DoWork(object sender, DoWorkEventArgs e)
+        private void CheckDeviceWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             foreach (VidPid vidPid in _needCheckList)
             {
@@ -141,18 +141,18 @@ namespace PelraNex.Views
 
         private bool IsExistInBL(VidPid vidPid)
         {
-            IntPtr intPtrDev = IntPtr.Zero;
+            IntPtr devhandle = IntPtr.Zero;
             int i = 0;
             while (i < 3)
             {
                 // Opens the BL_VidPid device, not the product ID, and passes the product PID as a
                 // 16-bit value. A PID string above FFFF therefore throws OverflowException.
-                intPtrDev = Utility.Common._device.OpenDev(Convert.ToUInt32(Utility.Common.BL_VidPid.strVID, 16), Convert.ToUInt32(Utility.Common.BL_VidPid.strPID, 16), Convert.ToUInt16(vidPid.strPID, 16), 2.0f, 12, 91, 0, 0);
-                if (intPtrDev != IntPtr.Zero)
+                devhandle = Utility.Common._device.OpenDev(Convert.ToUInt32(Utility.Common.BL_VidPid.strVID, 16), Convert.ToUInt32(Utility.Common.BL_VidPid.strPID, 16), Convert.ToUInt16(vidPid.strPID, 16), 2.0f, 12, 91, 0, 0);
+                if (devhandle != IntPtr.Zero)
                 {
                     // A non-zero handle counts as a match. AbortBL is called on that handle before
                     // returning true.
-                    Utility.Common._device.AbortBL(intPtrDev);
+                    Utility.Common._device.AbortBL(devhandle);
                     return true;
                 }
                 i++;
@@ -161,7 +161,7 @@ namespace PelraNex.Views
             return false;
         }
 
-        private void CheckDongleWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void CheckDeviceWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             UpdateUI();
         }
