@@ -794,8 +794,6 @@ namespace PelraNex.Views
         {
             uint fwLine = isNxp ? this._updateInfo.GetDevFWLineNum(1) : this._updateInfo.GetFlashFWLineNum(1);
 
-            long i = 0;
-
             string tempFileName = isNxp ? AppDomain.CurrentDomain.BaseDirectory + @"fw.hex" : AppDomain.CurrentDomain.BaseDirectory + @"flashfw.hex";
             if (File.Exists(tempFileName))
             {
@@ -804,9 +802,9 @@ namespace PelraNex.Views
 
             using (StreamWriter sw = new StreamWriter(tempFileName))
             {
-                for (; i < fwLine; i++)
+                for (int i = 0; i < fwLine; i++)
                 {
-                    string line = isNxp ? this._updateInfo.GetDevFWLine(1, (int)i) : this._updateInfo.GetFlashFWLine(1, (int)i);
+                    string line = isNxp ? this._updateInfo.GetDevFWLine(1, i) : this._updateInfo.GetFlashFWLine(1, i);
                     sw.WriteLine(line);
                 }
             }
